@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -232,11 +233,20 @@ namespace Orderly
 
         private void LnkCredits_Click(object sender, EventArgs e)
         {
-            Process.Start(new ProcessStartInfo
+            const string url = "https://www.studioesempio.example";
+            try
             {
-                FileName = "https://www.studioesempio.example",
-                UseShellExecute = true
-            });
+                Process.Start(new ProcessStartInfo
+                {
+                    FileName = url,
+                    UseShellExecute = true
+                });
+            }
+            // Mono on Linux finds xdg-open but never starts it for a URL, so it is called directly.
+            catch (Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                Process.Start(new ProcessStartInfo("xdg-open", url) { UseShellExecute = false });
+            }
         }
 
         private void BtnOrganize_Click(object sender, EventArgs e)
