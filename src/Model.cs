@@ -26,25 +26,108 @@ public class Settings
     [JsonIgnore]
     public string[] Recipients => new string?[] { Kitchen ? "Cocina" : null, Bar ? "Barra" : null, Customer ? "Cliente / reparto" : null }.OfType<string>().ToArray();
 }
+public class Category { public string Id { get; set; } = Util.Id(); public string RawValue { get; set; } = ""; public bool Bar { get; set; } }
+public class Customer { public string Id { get; set; } = Util.Id(); public string Name { get; set; } = ""; public string Phone { get; set; } = ""; public string Address { get; set; } = ""; public string Notes { get; set; } = ""; }
+
+public class Product
+{
+    public string Id { get; set; } = Util.Id();
+    public string Name { get; set; } = "";
+    /// <summary>A new product starts in the first default category.</summary>
+    public Category Category { get; set; } = Database.DefaultCategories()[0];
+    public long Cents { get; set; }
+    /// <summary>Hundredths of a percent; null means no tax rate is set.</summary>
+    public int? TaxRate { get; set; }
+    public byte[]? Image { get; set; }
+    public bool Active { get; set; } = true;
+}
+
+/// <summary>
+/// A line keeps its own copy of the product's name, category, price and rate as they were when it
+/// was added, so later catalogue edits do not change it.
+/// </summary>
+public class Line
+{
+    public string ProductID { get; set; } = "";
+    public string Name { get; set; } = "";
+    public Category Category { get; set; } = new();
+    public long Cents { get; set; }
+    public int? TaxRate { get; set; }
+    public int Quantity { get; set; } = 1;
+    public string Notes { get; set; } = "";
+    [JsonIgnore] public long Total => Cents * Quantity;
+    public static Line From(Product p) => new() { ProductID = p.Id, Name = p.Name, Category = Util.Copy(p.Category), Cents = p.Cents, TaxRate = p.TaxRate };
+}
+
+public class Draft
+{
+    public string Id { get; set; } = Util.Id();
+    public string Mode { get; set; } = "Recoger";
+    public string? CustomerID { get; set; }
+    public string Name { get; set; } = "";
+    public string Phone { get; set; } = "";
+    public string Address { get; set; } = "";
+    public string CustomerNotes { get; set; } = "";
+    public string Notes { get; set; } = "";
+    public List<Line> Lines { get; set; } = [];
+    [JsonIgnore] public long Total => Lines.Sum(l => l.Total);
+}
+
+public class Order
+{
+    public string Id { get; set; } = Util.Id();
+    public int Number { get; set; }
+    public DateTimeOffset Created { get; set; }
+    public string SessionID { get; set; } = "";
+    public Draft Draft { get; set; } = new();
+    public string Preparation { get; set; } = "En preparación";
+    public string? CancellationReason { get; set; }
+    [JsonIgnore] public long Total => Draft.Total;
+}
+
+public class Payment
+{
+    public string OrderID { get; set; } = "";
+    public string SessionID { get; set; } = "";
+    public DateTimeOffset Date { get; set; }
+    public string Method { get; set; } = "";
+    public long Cents { get; set; }
+    public long Received { get; set; }
+    [JsonIgnore] public long Change => Received - Cents;
+}
+
+public class Session
+{
+    public string Id { get; set; } = Util.Id();
+    public string BusinessDay { get; set; } = "";
+    public DateTimeOffset Opened { get; set; }
+    public DateTimeOffset ScheduledEnd { get; set; }
+    public DateTimeOffset? Closed { get; set; }
+    public string? Reason { get; set; }
+    public long SalesAtClose { get; set; }
+    public long ReceiptsAtClose { get; set; }
+    public long UnpaidAtClose { get; set; }
+}
+
 public class Audit { public string Id { get; set; } = Util.Id(); public DateTimeOffset Date { get; set; } public string Action { get; set; } = ""; public string Reference { get; set; } = ""; }
 
 public class FiscalSettings
 {
-    public string? Country { get; set; }
-    public string? Territory { get; set; }
-    public string? Currency { get; set; }
-    public string? TaxName { get; set; }
-    public List<int>? Rates { get; set; }
-    public string? IssuerName { get; set; }
-    public string? IssuerTaxID { get; set; }
-    public string? IssuerAddress { get; set; }
-    public string? FullSeries { get; set; }
-    public string? SimpleSeries { get; set; }
-    public string? CorrectionSeries { get; set; }
-    public string? ProducerName { get; set; }
-    public string? ProducerTaxID { get; set; }
-    public string? Installation { get; set; }
-    public string? CertificateFingerprint { get; set; }
+    public string? Country { get; set; } = "ES";
+    public string? Territory { get; set; } = "";
+    public string? Currency { get; set; } = "EUR";
+    public string? TaxName { get; set; } = "IVA";
+    public List<int>? Rates { get; set; } = [400, 1000, 2100];
+    public string? IssuerName { get; set; } = "";
+    public string? IssuerTaxID { get; set; } = "";
+    public string? IssuerAddress { get; set; } = "";
+    public string? FullSeries { get; set; } = "F";
+    public string? SimpleSeries { get; set; } = "S";
+    public string? CorrectionSeries { get; set; } = "R";
+    public string? ProducerName { get; set; } = "";
+    public string? ProducerTaxID { get; set; } = "";
+    public string? Installation { get; set; } = "";
+    public string? CertificateFingerprint { get; set; } = "";
     public byte[]? Declaration { get; set; }
 }
 
@@ -98,9 +181,9 @@ public class FiscalState
 public class Database
 {
     public FiscalState? Fiscal { get; set; }
-    public int SchemaVersion { get; set; }
+    public int SchemaVersion { get; set; } = 1;
     public Settings Settings { get; set; } = new();
-    public List<Category> Categories { get; set; } = [];
+    public List<Category> Categories { get; set; } = DefaultCategories();
     public List<Customer> Customers { get; set; } = [];
     public List<Product> Products { get; set; } = [];
     public Draft Draft { get; set; } = new();
@@ -114,6 +197,11 @@ public class Database
     /// kept.
     /// </summary>
     [JsonIgnore] public FiscalState FiscalState => Fiscal ?? new();
+    /// <summary>
+    /// The categories of a new file. Their Ids are fixed so that a new Product's default category
+    /// matches the first one.
+    /// </summary>
+    internal static List<Category> DefaultCategories() => [new() { Id = "00000000-0000-4000-8000-000000000001", RawValue = "Pizzas" }, new() { Id = "00000000-0000-4000-8000-000000000002", RawValue = "Bebidas", Bar = true }, new() { Id = "00000000-0000-4000-8000-000000000003", RawValue = "Entrantes" }];
     public Payment? Payment(Order o) => Payments.FirstOrDefault(p => p.OrderID == o.Id);
     public long Sales(Session s) => Orders.Where(o => o.SessionID == s.Id && o.Preparation != "Anulado").Sum(o => o.Total);
     public long Receipts(Session s, string? method = null) => Payments.Where(p => p.SessionID == s.Id && (method == null || p.Method == method)).Sum(p => p.Cents);
