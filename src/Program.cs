@@ -14,6 +14,9 @@ public class App : System.Windows.Application
         // formatting throughout, self-checks included.
         CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("es-ES");
         CultureInfo.CurrentUICulture = CultureInfo.CurrentCulture;
+        // PDFsharp 6.2 reads the Windows fonts folder only when asked to; tickets and proposals use
+        // Segoe UI from there.
+        PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
         App app = new App();
         if (args.Contains("--self-test"))
         {
