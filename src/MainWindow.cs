@@ -148,7 +148,9 @@ public class MainWindow : Window
             customerNotes.Text = d.CustomerNotes == "" ? "" : "Habituales: " + d.CustomerNotes;
             Matches();
             products.ItemsSource = db.Products.Where(p => p.Active).OrderBy(p => p.Category.RawValue).ThenBy(p => p.Name).Select(p => new Entry<Product>(p, $"{p.Name} · {p.Category.RawValue} · {Money(p.Cents)}")).ToList();
+            var index = lines.SelectedIndex;
             lines.ItemsSource = d.Lines.Select(l => new Entry<Line>(l, $"{l.Quantity} × {l.Name} · {Money(l.Total)}" + (l.Notes == "" ? "" : " · " + l.Notes))).ToList();
+            lines.SelectedIndex = index < d.Lines.Count ? index : -1;
             total.Text = "Total: " + Money(d.Total);
         });
         return new WrapPanel
