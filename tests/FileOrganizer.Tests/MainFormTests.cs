@@ -99,6 +99,29 @@ namespace Orderly.Tests
             Assert.NotNull(Find<Button>(form, "Riordina"));
         }
 
+        /// <summary>
+        /// The child process of the test below: it closes the disclaimer without "Accetta" and runs
+        /// Program.Main, which must end the process with exit code 0 before the main window opens.
+        /// </summary>
+        public static int Main()
+        {
+            var closer = new Timer { Interval = 50 };
+            closer.Tick += (s, e) => { foreach (var open in Application.OpenForms.OfType<DisclaimerForm>().ToArray()) open.Close(); };
+            closer.Start();
+            typeof(MainForm).Assembly.EntryPoint.Invoke(null, null);
+            return 3;
+        }
+
+        [Fact]
+        public void ClosingTheDisclaimerOtherwiseEndsTheProgram()
+        {
+            using (var child = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + new Uri(typeof(MainFormTests).Assembly.CodeBase).LocalPath + "\"") { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                Assert.True(child.WaitForExit(60000));
+                Assert.True(0 == child.ExitCode, child.StandardError.ReadToEnd());
+            }
+        }
+
         [Fact]
         public void FolderButtonsPickSourceAndDestination()
         {
