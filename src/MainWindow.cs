@@ -90,6 +90,8 @@ public class MainWindow : Window
 
     static string? SavePath(string name, string filter) { var dialog = new SaveFileDialog { FileName = name, Filter = filter }; return dialog.ShowDialog() == true ? dialog.FileName : null; }
     static string? OpenPath(string filter) { var dialog = new OpenFileDialog { Filter = filter }; return dialog.ShowDialog() == true ? dialog.FileName : null; }
+    static byte[]? PickImage() => OpenPath("Imágenes|*.png;*.jpg;*.jpeg;*.bmp;*.gif") is { } path ? File.ReadAllBytes(path) : null;
+    List<Entry<Customer>> CustomersMatching(string name, string phone, string address) => db.CustomersMatching(name, phone, address).Select(c => new Entry<Customer>(c, $"{c.Name} · {c.Phone} · {c.Address}")).ToList();
 
     // Layout helpers: every screen is built from labelled fields, buttons, lists and columns.
     sealed record Entry<T>(T Value, string Text) { public override string ToString() => Text; }
@@ -116,7 +118,7 @@ public class MainWindow : Window
         var customerNotes = new TextBlock { Margin = new(2) };
         ListBox matches = NewList(160), products = NewList(420), lines = NewList();
         var total = new TextBlock { FontSize = 20, FontWeight = FontWeights.Bold, Margin = new(2, 8, 2, 8) };
-        void Matches() => matches.ItemsSource = db.CustomersMatching(name.Text, phone.Text, address.Text).Select(c => new Entry<Customer>(c, $"{c.Name} · {c.Phone} · {c.Address}")).ToList();
+        void Matches() => matches.ItemsSource = CustomersMatching(name.Text, phone.Text, address.Text);
         mode.SelectionChanged += (s, e) => { if (!refreshing && mode.SelectedItem is string m) Act(() => db.Draft.Mode = m); };
         // Typing changes the draft at once and narrows the customer list; leaving the box saves.
         foreach (var (box, set) in new (TextBox, Action<string>)[] { (name, v => db.Draft.Name = v), (phone, v => db.Draft.Phone = v), (address, v => db.Draft.Address = v), (notes, v => db.Draft.Notes = v) })
@@ -227,7 +229,7 @@ public class MainWindow : Window
         void List()
         {
             var selected = editing;
-            var entries = db.CustomersMatching(searchName.Text, searchPhone.Text, searchAddress.Text).Select(c => new Entry<Customer>(c, $"{c.Name} · {c.Phone} · {c.Address}")).ToList();
+            var entries = CustomersMatching(searchName.Text, searchPhone.Text, searchAddress.Text);
             customers.ItemsSource = entries;
             customers.SelectedItem = entries.FirstOrDefault(e => e.Value.Id == selected);
             Show();
@@ -309,7 +311,7 @@ public class MainWindow : Window
                     Labeled("Trasladar productos a", target), NewButton("Trasladar productos", () => { var (from, to) = (CategoryIn(categories), CategoryIn(target)); Act(() => db.MoveProducts(from, to)); })),
                 Column(Heading("Productos"), products),
                 Column(Heading("Producto"), Labeled("Nombre", productName), Labeled("Precio", price), Labeled("Categoría", productCategory), Labeled("Impuesto % (vacío: ninguno)", rate), active,
-                    preview, Row(NewButton("Elegir imagen", () => { if (OpenPath("Imágenes|*.png;*.jpg;*.jpeg;*.bmp;*.gif") is { } path) { image = File.ReadAllBytes(path); preview.Source = ImageData(image); } }),
+                    preview, Row(NewButton("Elegir imagen", () => { if (PickImage() is { } data) { image = data; preview.Source = ImageData(image); } }),
                         NewButton("Quitar imagen", () => { image = null; preview.Source = null; })),
                     Row(NewButton("Nuevo", () => { products.SelectedItem = null; ShowProduct(); }), NewButton("Guardar producto", SaveProduct)))
             }
@@ -385,7 +387,7 @@ public class MainWindow : Window
             Children =
             {
                 Column(Heading("Negocio y tickets"), Labeled("Nombre", business), Labeled("NIF/CIF", taxID), Labeled("Teléfono", phone), Labeled("Dirección", address), Labeled("Pie del ticket", footer),
-                    Labeled("Logotipo", logo), Row(NewButton("Elegir logotipo", () => { if (OpenPath("Imágenes|*.png;*.jpg;*.jpeg;*.bmp;*.gif") is { } path) { logoData = File.ReadAllBytes(path); logo.Source = ImageData(logoData); } }),
+                    Labeled("Logotipo", logo), Row(NewButton("Elegir logotipo", () => { if (PickImage() is { } data) { logoData = data; logo.Source = ImageData(logoData); } }),
                         NewButton("Quitar logotipo", () => { logoData = null; logo.Source = null; })),
                     Labeled("Papel", paper), Labeled("Destinatarios", Row(kitchen, barCopy, customer)), full,
                     Labeled("Cierre de jornada", Row(hour, new TextBlock { Text = ":", VerticalAlignment = VerticalAlignment.Center }, minute)), Labeled("Zona horaria", zone),
