@@ -90,7 +90,7 @@ public class MainWindow : Window
 
     static string? SavePath(string name, string filter) { var dialog = new SaveFileDialog { FileName = name, Filter = filter }; return dialog.ShowDialog() == true ? dialog.FileName : null; }
     static string? OpenPath(string filter) { var dialog = new OpenFileDialog { Filter = filter }; return dialog.ShowDialog() == true ? dialog.FileName : null; }
-    static byte[]? PickImage() => OpenPath("Imágenes|*.png;*.jpg;*.jpeg;*.bmp;*.gif") is { } path ? File.ReadAllBytes(path) : null;
+    static byte[]? PickImage() => OpenPath("Imágenes|*.png;*.jpg;*.jpeg;*.bmp") is { } path ? File.ReadAllBytes(path) : null;
     List<Entry<Customer>> CustomersMatching(string name, string phone, string address) => db.CustomersMatching(name, phone, address).Select(c => new Entry<Customer>(c, $"{c.Name} · {c.Phone} · {c.Address}")).ToList();
 
     // Layout helpers: every screen is built from labelled fields, buttons, lists and columns.
@@ -366,7 +366,7 @@ public class MainWindow : Window
         {
             var f = Util.Copy(db.FiscalState.Settings);
             foreach (var field in fiscal) field.Set(f, field.Box.Text.Trim());
-            f.Rates = rates.Text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(r => (int)Util.Parse(r)).ToList();
+            f.Rates = rates.Text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(r => (int)Util.Parse(r)).ToList();
             Act(() => db.SaveFiscalSettings(f));
         }
         void Backup() { if (SavePath($"Orderly-{DateTime.Now:yyyy-MM-dd}.orderlybackup", "Copia de Orderly|*.orderlybackup") is { } path) Repository.Atomic(path, Repository.Encode(db)); }
@@ -380,7 +380,7 @@ public class MainWindow : Window
             logoData = s.Logo; logo.Source = ImageData(logoData);
             var f = db.FiscalState.Settings;
             foreach (var field in fiscal) field.Box.Text = field.Get(f) ?? "";
-            rates.Text = string.Join(", ", (f.Rates ?? []).Select(r => Util.Decimal(r)));
+            rates.Text = string.Join("; ", (f.Rates ?? []).Select(r => Util.Decimal(r)));
         });
         return new WrapPanel
         {
@@ -394,7 +394,7 @@ public class MainWindow : Window
                     Labeled("Impresora (vacío: predeterminada)", printer), NewButton("Guardar ajustes", Save),
                     Heading("Copias de seguridad"), Row(NewButton("Crear copia", Backup), NewButton("Restaurar copia", Restore))),
                 Column([Heading("Configuración fiscal"), new TextBlock { Text = FiscalRules.Pending, TextWrapping = TextWrapping.Wrap, MaxWidth = 460, Margin = new(2, 0, 2, 8) },
-                    .. fiscal.Select(field => Labeled(field.Label, field.Box)), Labeled("Tipos % (separados por comas)", rates), NewButton("Guardar configuración fiscal", SaveFiscal)])
+                    .. fiscal.Select(field => Labeled(field.Label, field.Box)), Labeled("Tipos % (separados por punto y coma)", rates), NewButton("Guardar configuración fiscal", SaveFiscal)])
             }
         };
     }
