@@ -91,6 +91,7 @@ public class MainWindow : Window
     static string? SavePath(string name, string filter) { var dialog = new SaveFileDialog { FileName = name, Filter = filter }; return dialog.ShowDialog() == true ? dialog.FileName : null; }
     static string? OpenPath(string filter) { var dialog = new OpenFileDialog { Filter = filter }; return dialog.ShowDialog() == true ? dialog.FileName : null; }
     static byte[]? PickImage() => OpenPath("Imágenes|*.png;*.jpg;*.jpeg;*.bmp") is { } path ? File.ReadAllBytes(path) : null;
+    Entry<Product> ProductEntry(Product p) => new(p, $"{p.Name} · {p.Category.RawValue} · {Money(p.Cents)}" + (p.Active ? "" : " · inactivo"));
     List<Entry<Customer>> CustomersMatching(string name, string phone, string address) => db.CustomersMatching(name, phone, address).Select(c => new Entry<Customer>(c, $"{c.Name} · {c.Phone} · {c.Address}")).ToList();
 
     // Layout helpers: every screen is built from labelled fields, buttons, lists and columns.
@@ -149,7 +150,7 @@ public class MainWindow : Window
             foreach (var (box, value) in new[] { (name, d.Name), (phone, d.Phone), (address, d.Address), (notes, d.Notes) }) if (box.Text != value) box.Text = value;
             customerNotes.Text = d.CustomerNotes == "" ? "" : "Habituales: " + d.CustomerNotes;
             Matches();
-            products.ItemsSource = db.Products.Where(p => p.Active).OrderBy(p => p.Category.RawValue).ThenBy(p => p.Name).Select(p => new Entry<Product>(p, $"{p.Name} · {p.Category.RawValue} · {Money(p.Cents)}")).ToList();
+            products.ItemsSource = db.Products.Where(p => p.Active).OrderBy(p => p.Category.RawValue).ThenBy(p => p.Name).Select(ProductEntry).ToList();
             var index = lines.SelectedIndex;
             lines.ItemsSource = d.Lines.Select(l => new Entry<Line>(l, $"{l.Quantity} × {l.Name} · {Money(l.Total)}" + (l.Notes == "" ? "" : " · " + l.Notes))).ToList();
             lines.SelectedIndex = index < d.Lines.Count ? index : -1;
@@ -296,7 +297,7 @@ public class MainWindow : Window
             categories.ItemsSource = entries; target.ItemsSource = entries; productCategory.ItemsSource = entries;
             categories.SelectedItem = entries.FirstOrDefault(e => e.Value.Id == category);
             ShowCategory();
-            var list = db.Products.OrderBy(p => p.Name).Select(p => new Entry<Product>(p, $"{p.Name} · {p.Category.RawValue} · {Money(p.Cents)}" + (p.Active ? "" : " · inactivo"))).ToList();
+            var list = db.Products.OrderBy(p => p.Name).Select(ProductEntry).ToList();
             products.ItemsSource = list;
             products.SelectedItem = list.FirstOrDefault(e => e.Value.Id == product);
             ShowProduct();
