@@ -313,7 +313,8 @@ namespace Orderly
         /// <summary>
         /// Lists only the top level of the source folder, with no recursion. Files are matched
         /// against the ticked categories by lowercase extension; subfolders are added when
-        /// "Cartelle" is ticked.
+        /// "Cartelle" is ticked, except the tool's own output folders when there is no custom
+        /// destination.
         /// </summary>
         private List<FileInfo> GetFilesToOrganize()
         {
@@ -353,6 +354,11 @@ namespace Orderly
             {
                 foreach (var dir in dirInfo.GetDirectories())
                 {
+                    // Without a custom destination, the tool's own output folders sit in the source
+                    // folder; they are left in place so that a later run does not move them again.
+                    if (string.IsNullOrEmpty(customDestinationPath) && new[] { "Cartelle varie", "File compressi", "Altri file" }.Contains(dir.Name, StringComparer.OrdinalIgnoreCase))
+                        continue;
+
                     // Folders are carried as FileInfo. Attributes read from disk still have the
                     // Directory flag, which later code checks to choose Directory.Move.
                     filesToOrganize.Add(new FileInfo(dir.FullName));
@@ -391,6 +397,9 @@ namespace Orderly
                         continue;
 
                     string destinationFile = Path.Combine(destinationPath, file.Name);
+                    // An item that is already in its target folder stays as it is.
+                    if (string.Equals(Path.GetFullPath(destinationFile), file.FullName, StringComparison.OrdinalIgnoreCase))
+                        continue;
                     // Picks a free name before moving, so nothing existing is overwritten.
                     destinationFile = GetUniqueFilePath(destinationFile); // Gestione conflitti
 

@@ -190,6 +190,38 @@ namespace Orderly.Tests
         }
 
         [Fact]
+        public void ASecondRunWithoutDestinationLeavesTheOutputFoldersInPlace()
+        {
+            Touch(source, "archivio.zip", "strano.xyz");
+            Directory.CreateDirectory(Path.Combine(source, "progetto"));
+            Pick("Origine", source);
+            foreach (var category in new[] { "File compressi", "Altri file", "Cartelle" }) Find<CheckBox>(form, category).Checked = true;
+
+            Click("Riordina");
+            Click("Riordina");
+
+            Assert.Equal("Informazione: Nessun file da organizzare trovato nella cartella selezionata.", messages.Last());
+            Assert.Equal(new[] { "Altri file", "Cartelle varie", "File compressi" }, Directory.GetFileSystemEntries(source).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.True(Directory.Exists(Path.Combine(source, "Cartelle varie", "progetto")));
+        }
+
+        [Fact]
+        public void DocumentsAlreadyInTheDocumentsFolderKeepTheirNames()
+        {
+            // Mono reads the Documents folder from HOME once per process, so the form's copy is
+            // pointed at the source instead.
+            typeof(MainForm).GetField("documentsPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, source);
+            Touch(source, "nota.pdf");
+            Pick("Origine", source);
+            Find<CheckBox>(form, "Documenti").Checked = true;
+
+            Click("Riordina");
+
+            Assert.StartsWith("Risultati: File spostati con successo: 0", messages.Single());
+            Assert.Equal(new[] { "nota.pdf" }, Directory.GetFileSystemEntries(source).Select(Path.GetFileName));
+        }
+
+        [Fact]
         public void CreditsLinkReachesTheUrlHandler()
         {
             var handler = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName;
